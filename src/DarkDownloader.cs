@@ -57,6 +57,8 @@ namespace DarkDownloader
                 }
                 else
                 {
+                    // Ends the download as a failed one, so IsDownloading does not block the next.
+                    Status.OnEndDownload(true, false, silent);
                     return "Cannot create directory for download destination path";
                 }
 
