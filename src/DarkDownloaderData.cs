@@ -95,7 +95,12 @@ namespace DarkDownloader
                     throw new InvalidSettingsException("Timeout", ex);
                 }
 
-                request.Credentials = CredentialCache.DefaultCredentials;
+                // FtpWebRequest refuses the default credentials; it logs in as anonymous or as
+                // the user written in the URL.
+                if (!(request is FtpWebRequest))
+                {
+                    request.Credentials = CredentialCache.DefaultCredentials;
+                }
 
                 if (request is HttpWebRequest)
                 {
